@@ -15,6 +15,16 @@ namespace Agilent.Api.N6030A.Corrections
 	}
 
 	/// <summary>
+	/// Status byte that starts each reply on standard output.
+	/// </summary>
+	public enum ServerReturnCode
+	{
+		OK                    =   0,
+		NotFound              =   1,
+		FilterError           =   2
+	}
+
+	/// <summary>
 	/// Command byte values of the standard input protocol. Quit is 255.
 	/// </summary>
 	public enum CorrClientRequest
