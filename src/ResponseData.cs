@@ -33,8 +33,9 @@ namespace Agilent.Api.N6030A.Corrections
                 object retVal = responses[key];
                 if (retVal == null && key.Channel != CorrChannel.Nominal)
                 {
-                    key.Channel = CorrChannel.Nominal;
-                    retVal = responses[key];
+                    ResponseKeyStruct nominalKey = key;
+                    nominalKey.Channel = CorrChannel.Nominal;
+                    retVal = responses[nominalKey];
                 }
 
                 ResponseDataStruct theResp = (ResponseDataStruct)retVal;
