@@ -24,7 +24,7 @@ namespace Agilent.Api.N6030A.Corrections
         /// <summary>
         /// Looks up the response for a key, falling back to the Nominal channel. The channel's
         /// excess width, or else Nominal's, overrides the stored value. If no response is found,
-        /// the cast of null to a struct throws; WriteResponseData relies on this throw.
+        /// null is returned.
         /// </summary>
         internal object this[ResponseKeyStruct key]
         {
@@ -38,6 +38,10 @@ namespace Agilent.Api.N6030A.Corrections
                     retVal = responses[nominalKey];
                 }
 
+                if (retVal == null)
+                {
+                    return null;
+                }
                 ResponseDataStruct theResp = (ResponseDataStruct)retVal;
                 object ew = excessWidths[key.Channel];
                 if (ew == null && key.Channel != CorrChannel.Nominal)
@@ -159,6 +163,7 @@ namespace Agilent.Api.N6030A.Corrections
             try
             {
                 retVal = this[rkey];
+                // A missing response is null, whose cast throws and is answered NotFound.
                 Response = (ResponseDataStruct)retVal;
             }
             catch (Exception)

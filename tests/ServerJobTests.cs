@@ -113,7 +113,12 @@ namespace CorrectionServer.Tests
 
                 s.StateInfo(CorrChannel.Nominal, CorrAnalogPath.Differential, 0, Fs, OptionalBehavior.Awgn);
                 Assert.Equal(ServerReturnCode.FilterError, s.Correction(0, 0.5f, 63, out sum, out output));
-                Assert.Equal(ServerReturnCode.OK, s.Command(CorrClientRequest.Quit));
+
+                // No response data for bandwidth 100: FilterError, and the server goes on.
+                s.StateInfo(CorrChannel.Nominal, CorrAnalogPath.Differential, 100, Fs);
+                Assert.Equal(ServerReturnCode.FilterError, s.Correction(0, 0.5f, 63, out sum, out output));
+                s.StateInfo(CorrChannel.Nominal, CorrAnalogPath.Differential, 0, Fs);
+                Assert.Equal(ServerReturnCode.OK, s.Correction(0, 0.5f, 63, out sum, out output));
             }
         }
 
