@@ -113,15 +113,10 @@ namespace CorrectionServer.Tests
             impulse[length] = 1.0f;
             float sum;
             float[] output;
-            Assert(Correction(minFreq, maxFreq, length, out sum, out output, impulse));
+            Xunit.Assert.Equal(ServerReturnCode.OK, Correction(minFreq, maxFreq, length, out sum, out output, impulse));
             float[] taps = new float[length];
             Array.Copy(output, length - length / 2, taps, 0, length);
             return taps;
-        }
-
-        static void Assert(ServerReturnCode status)
-        {
-            Xunit.Assert.Equal(ServerReturnCode.OK, status);
         }
 
         /// <summary>|H(f)| of taps at f in units of the sample rate.</summary>

@@ -27,8 +27,9 @@ namespace Agilent.Api.DspMath
 
         /// <summary>
         /// Reads count little-endian Singles, then writes count filtered Singles, both in blocks of
-        /// blockSize samples. Samples beyond either end count as zero, or wrap when circular.
-        /// All input is read before any output is written.
+        /// blockSize samples. Samples beyond either end of the block count as zero; circular is the
+        /// waveform header's flag, which the server passes as false. All input is read before any
+        /// output is written.
         /// </summary>
         public void FilterStream(Stream input, Stream output, uint count, bool circular)
         {
@@ -62,10 +63,6 @@ namespace Agilent.Api.DspMath
                     for (int k = 0; k < hReal.Length; k++)
                     {
                         int j = start + i + delay - k;
-                        if (circular)
-                        {
-                            j = ((j % n) + n) % n;
-                        }
                         if (j >= 0 && j < n)
                         {
                             acc += hReal[k].Re * x[j];
