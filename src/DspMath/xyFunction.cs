@@ -51,7 +51,7 @@ namespace Agilent.Api.DspMath
                 return yVals[n - 1];
             }
 
-            // First point above x; the one before it is at or below x.
+            // An exact hit returns its y; otherwise ~hi is the first point above x.
             int hi = Array.BinarySearch(xVals, x);
             if (hi >= 0)
             {
