@@ -127,28 +127,33 @@ namespace Agilent.Api.N6030A.Corrections
             }
 
             BinaryReader br = new BinaryReader(fs);
-            // Header of three Singles: count, excess width, count again. The count is repeated as
-            // a format check. Points follow as (freq, amp, phase) triples.
-            int length = (int)br.ReadSingle();
-            excessWidth = (double)br.ReadSingle();
-            int length2 = (int)br.ReadSingle();
-            if (length != length2)
+            try
             {
-                throw new ApplicationException("Invalid response data file format");
+                // Header of three Singles: count, excess width, count again. The count is repeated as
+                // a format check. Points follow as (freq, amp, phase) triples.
+                int length = (int)br.ReadSingle();
+                excessWidth = (double)br.ReadSingle();
+                int length2 = (int)br.ReadSingle();
+                if (length != length2)
+                {
+                    throw new ApplicationException("Invalid response data file format");
+                }
+
+                freq = new double[length];
+                amp = new double[length];
+                phase = new double[length];
+
+                for (int i = 0; i < length; i++)
+                {
+                    freq[i] = (double)(br.ReadSingle());
+                    amp[i] = (double)(br.ReadSingle());
+                    phase[i] = (double)(br.ReadSingle());
+                }
             }
-
-            freq = new double[length];
-            amp = new double[length];
-            phase = new double[length];
-
-            for (int i = 0; i < length; i++)
+            finally
             {
-                freq[i] = (double)(br.ReadSingle());
-                amp[i] = (double)(br.ReadSingle());
-                phase[i] = (double)(br.ReadSingle());
+                br.Close();
             }
-
-            br.Close();
         }
 
         public void WriteResponseData(BinaryWriter bw, FilterKeyStruct key)
