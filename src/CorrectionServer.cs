@@ -93,13 +93,11 @@ namespace Agilent.Api.N6030A.Corrections {
             theRequest.DdsKey.ApplyAnalogPathCorrection = 0;
             theRequest.DdsKey.CarrierFrequency = 0.0f;
 
-            int parentPID = 0;
-            parentPID = br.ReadInt32();
+            int parentPID = br.ReadInt32();
             // The watcher needs m_parent, so this must be set before the watcher thread starts.
             m_parent = Process.GetProcessById(parentPID);
 
-            ThreadStart ts = new ThreadStart(Voyeur);
-            Thread watch = new Thread(ts);
+            Thread watch = new Thread(new ThreadStart(Voyeur));
             watch.Start();
 
             int version = br.ReadInt32();

@@ -108,8 +108,7 @@ namespace Agilent.Api.N6030A.Corrections
                     // by later files.
                     if (!excessWidths.Contains(CorrChannel.Nominal))
                     {
-                        object tmpFloat = (float)excessWidth;
-                        excessWidths.Add(CorrChannel.Nominal, tmpFloat);
+                        excessWidths.Add(CorrChannel.Nominal, (float)excessWidth);
                     }
 
                 }
@@ -132,7 +131,7 @@ namespace Agilent.Api.N6030A.Corrections
                 // Header of three Singles: count, excess width, count again. The count is repeated as
                 // a format check. Points follow as (freq, amp, phase) triples.
                 int length = (int)br.ReadSingle();
-                excessWidth = (double)br.ReadSingle();
+                excessWidth = br.ReadSingle();
                 int length2 = (int)br.ReadSingle();
                 if (length != length2)
                 {
@@ -145,9 +144,9 @@ namespace Agilent.Api.N6030A.Corrections
 
                 for (int i = 0; i < length; i++)
                 {
-                    freq[i] = (double)(br.ReadSingle());
-                    amp[i] = (double)(br.ReadSingle());
-                    phase[i] = (double)(br.ReadSingle());
+                    freq[i] = br.ReadSingle();
+                    amp[i] = br.ReadSingle();
+                    phase[i] = br.ReadSingle();
                 }
             }
             finally
@@ -179,7 +178,7 @@ namespace Agilent.Api.N6030A.Corrections
 
             bw.Write((byte)ServerReturnCode.OK);
             // Always returns 251 points spread evenly across the gain curve's frequency span.
-            short vectorLength = (short)(251);
+            short vectorLength = 251;
             bw.Write(vectorLength);
 
             xyFunction Gain = Response.Gain;
@@ -213,13 +212,12 @@ namespace Agilent.Api.N6030A.Corrections
         public void ReadExcessWidth( BinaryReader br ) {
           byte theChannel = br.ReadByte();
           float theExcess = br.ReadSingle();
-          object tmpObj = (object) theExcess;
           CorrChannel corrChannel = (CorrChannel) theChannel;
 
           if ( excessWidths.Contains(corrChannel) ) {
             excessWidths.Remove( corrChannel );
           }
-          excessWidths.Add( corrChannel, tmpObj );
+          excessWidths.Add( corrChannel, theExcess );
         }
 
         public void ReadResponseData(BinaryReader br)
