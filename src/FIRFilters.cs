@@ -207,7 +207,7 @@ namespace Agilent.Api.N6030A.Corrections
                 retVal = false;
             }
 
-            // Avg should by next to zero, with some slop
+            // Avg should be next to zero, with some slop
             if (Math.Abs(sum / max) > 0.1)
             {
                 retVal = false;
